@@ -71,7 +71,7 @@ class Setup
             string[] required = Commercial ? new[] { "无限ToKen.exe", "BUILD-INFO.json", "LICENSE.txt", "THIRD-PARTY-NOTICES.txt", "THIRD-PARTY-NOTICES.json", "第三方隧道安装与使用指引.md", "商业使用与数据说明.md" } : new[] { "无限ToKen.exe", "cloudflared.exe", "BUILD-INFO.json", "THIRD-PARTY-NOTICES-INCOMPLETE.md", "CLOUDFLARED-NOTICES-INCOMPLETE.md" };
             foreach (string file in required) if (!File.Exists(Path.Combine(payload, file))) throw new Exception("安装包缺少 " + file);
             Directory.CreateDirectory(target);
-            foreach (string fileName in Directory.GetFiles(payload)) File.Copy(fileName, Path.Combine(target, Path.GetFileName(fileName)), true);
+            foreach (string source in Directory.GetFiles(payload)) File.Copy(source, Path.Combine(target, Path.GetFileName(source)), true);
             // The marker is written after the copy succeeds, so a failed first install leaves no
             // marker and is refused on retry unless emptied.
             File.WriteAllText(markerPath, MarkerValue);

@@ -81,11 +81,11 @@ class Setup
                 Type wshType = Type.GetTypeFromProgID("WScript.Shell");
                 object wsh = Activator.CreateInstance(wshType);
                 object shortcut = wshType.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, wsh, new object[] { Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "无限ToKen.lnk") });
-                Type st = shortcut.GetType();
-                st.InvokeMember("TargetPath", BindingFlags.SetProperty, null, shortcut, new object[] { exe });
-                st.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, shortcut, new object[] { target });
-                st.InvokeMember("IconLocation", BindingFlags.SetProperty, null, shortcut, new object[] { exe + ",0" });
-                st.InvokeMember("Save", BindingFlags.InvokeMethod, null, shortcut, null);
+                Type shortcutType = shortcut.GetType();
+                shortcutType.InvokeMember("TargetPath", BindingFlags.SetProperty, null, shortcut, new object[] { exe });
+                shortcutType.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, shortcut, new object[] { target });
+                shortcutType.InvokeMember("IconLocation", BindingFlags.SetProperty, null, shortcut, new object[] { exe + ",0" });
+                shortcutType.InvokeMember("Save", BindingFlags.InvokeMethod, null, shortcut, null);
                 System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shortcut);
                 System.Runtime.InteropServices.Marshal.FinalReleaseComObject(wsh);
                 MessageBox.Show("安装完成。\n目录：" + target + "\n运行 无限ToKen.exe 打开控制面板。\n无需安装 Node.js。", Title);
